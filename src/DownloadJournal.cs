@@ -102,7 +102,7 @@ public sealed class DownloadJournal(string directory, string receive)
         catch (IOException) when (Exists(job.Target, true) || Exists(job.Target, false)) { throw new IOException("Der reservierte Zielname wurde inzwischen belegt. Der fertige Zwischenstand bleibt erhalten; Ziel bitte prüfen."); }
         job = job with { Phase = "complete" }; Save(job); return job;
     }
-    public async Task<string> Download(HttpClient http, string serverId, RemoteItem item, Action<string>? progress, CancellationToken ct)
+    public async Task<string> Download(HttpClient http, string serverId, RemoteItem item, Action<string>? progress = null, CancellationToken ct = default)
     {
         // Revision, size and folder flag are part of the key, so a changed source gets a new entry
         // and a new stage instead of resuming old bytes.
@@ -175,8 +175,8 @@ public sealed class DownloadJournal(string directory, string receive)
         long? expected = response.Content.Headers.ContentLength;
         // The remaining length must match: size 100 and have 40 expect 60.
         if (expected is { } value && value != size - have) throw new IOException("Quelle hat sich verändert.");
-        await using Stream source = await response.Content.ReadAsStreamAsync(ct);
-        await using FileStream output = new(path, FileMode.OpenOrCreate, FileAccess.Write, FileShare.None, 131072, useAsync: true);
+        using Stream source = await response.Content.ReadAsStreamAsync(ct);
+        using FileStream output = new(path, FileMode.OpenOrCreate, FileAccess.Write, FileShare.None, 131072, useAsync: true);
         // OpenOrCreate does not truncate. This recheck catches changes to the file since its
         // length was read above.
         if (output.Length != have) throw new IOException("Zwischenstand wurde parallel verändert.");

@@ -28,7 +28,7 @@ internal static class ResumeTests{
  var journal=Directory.GetFiles(data,"*.json").Single();var j=JsonSerializer.Deserialize<DownloadJournal.Job>(File.ReadAllText(journal),FolderRules.Json)!;File.WriteAllText(journal,JsonSerializer.Serialize(j with{Phase="committing"},FolderRules.Json));var recovered=await new DownloadJournal(data,receive).Download(http,"peer",item);Check(recovered==target&&fixture.Calls==before,"Crash after final rename recovers without another download or copy");
  // With IgnoreRange, Fixture answers 200 with the full body, and Fetch must throw while leaving
  // the 12345 bytes untouched.
- var single=Path.Combine(root,"range-part.bin");File.WriteAllBytes(single,fixture.Bytes[..12345]);fixture.IgnoreRange=true;bool rejected=false;try{await DownloadJournal.Fetch(http,"/v1/files/test",single,fixture.Bytes.Length,default);}catch(IOException){rejected=true;}Check(rejected&&new FileInfo(single).Length==12345,"A server ignoring Range cannot corrupt or replace a partial download");fixture.IgnoreRange=false;await DownloadJournal.Fetch(http,"/v1/files/test",single,fixture.Bytes.Length,default);Check(File.ReadAllBytes(single).SequenceEqual(fixture.Bytes),"Individual files also resume byte-exactly");
+ var single=Path.Combine(root,"range-part.bin");File.WriteAllBytes(single,fixture.Bytes.AsSpan()[..12345].ToArray());fixture.IgnoreRange=true;bool rejected=false;try{await DownloadJournal.Fetch(http,"/v1/files/test",single,fixture.Bytes.Length,default);}catch(IOException){rejected=true;}Check(rejected&&new FileInfo(single).Length==12345,"A server ignoring Range cannot corrupt or replace a partial download");fixture.IgnoreRange=false;await DownloadJournal.Fetch(http,"/v1/files/test",single,fixture.Bytes.Length,default);Check(File.ReadAllBytes(single).SequenceEqual(fixture.Bytes),"Individual files also resume byte-exactly");
  var concurrent=await Task.WhenAll(new DownloadJournal(data,receive).Download(http,"peer",item),new DownloadJournal(data,receive).Download(http,"peer",item));Check(concurrent.All(p=>p==target),"Concurrent repeated requests share one completed destination");
  }
  /// <summary>
@@ -39,5 +39,5 @@ internal static class ResumeTests{
  /// <summary>
  /// Read counts bytes from start, not from offset zero of the array.
  /// </summary>
- sealed class BrokenStream(byte[] bytes,int start,bool broken):MemoryStream(bytes,start,bytes.Length-start,false){int read;public override ValueTask<int> ReadAsync(Memory<byte> buffer,CancellationToken ct=default){if(broken&&read>=131_072)throw new IOException("Simulierter WLAN-Abbruch");int count=base.Read(buffer[..Math.Min(buffer.Length,32_768)].Span);read+=count;return ValueTask.FromResult(count);}}
+ sealed class BrokenStream(byte[] bytes,int start,bool broken):MemoryStream(bytes,start,bytes.Length-start,false){int read;public override Task<int> ReadAsync(byte[] buffer,int offset,int size,CancellationToken ct){if(broken&&read>=131_072)throw new IOException("Simulierter WLAN-Abbruch");int count=base.Read(buffer,offset,Math.Min(size,32_768));read+=count;return Task.FromResult(count);}}
 }
