@@ -250,8 +250,12 @@ public sealed class MainForm : System.Windows.Forms.Form
             {
                 // The folder is created first so opening it in the shell does not fail on a
                 // missing path; any error is only shown in a message box.
+                // Mono's shell execute cannot open a folder, so other systems hand it to xdg-open.
                 Directory.CreateDirectory(server.ReceiveDirectory);
-                Process.Start(new ProcessStartInfo(server.ReceiveDirectory) { UseShellExecute = true });
+                if (OperatingSystem.IsWindows())
+                    Process.Start(new ProcessStartInfo(server.ReceiveDirectory) { UseShellExecute = true });
+                else
+                    Process.Start(new ProcessStartInfo("xdg-open", "\"" + server.ReceiveDirectory + "\"") { UseShellExecute = false });
             }
             catch (Exception error)
             {

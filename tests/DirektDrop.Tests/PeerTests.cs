@@ -34,6 +34,18 @@ public class PeerTests
     }
 
     [Fact]
+    public async Task TakenDiscoveryPortIsReportedWhileTheFirstServerStillAnswers()
+    {
+        string root = Helpers.NewFolder();
+        await using var first = new TransferServer(Path.Combine(root, "first"), null);
+        await first.Start(0, true, 0);
+        await using var second = new TransferServer(Path.Combine(root, "second"), null);
+        await second.Start(0, true, first.ActualDiscoveryPort);
+        Assert.Contains("Port " + first.ActualDiscoveryPort + " ist belegt", second.DiscoveryError);
+        Assert.Single(await DeckClient.Discover(first.ActualDiscoveryPort, "127.0.0.1"), p => p.Id == first.ServerId);
+    }
+
+    [Fact]
     public async Task DeclinedPairingAndForeignTextRememberNothing()
     {
         string root = Helpers.NewFolder();

@@ -102,6 +102,31 @@ public class WindowTests
     }
 
     [Fact]
+    public async Task ReceiveFolderButtonCreatesTheFolderAndHandsItToXdgOpen()
+    {
+        string root = Helpers.NewFolder(), bin = Path.Combine(root, "bin"), log = Path.Combine(root, "xdg-open.log"), received = Path.Combine(root, "neu empfangen");
+        Directory.CreateDirectory(bin);
+        File.WriteAllText(Path.Combine(bin, "xdg-open"), "#!/bin/sh\nprintf '%s' \"$1\" > '" + log + "'\n");
+        System.Diagnostics.Process.Start("chmod", "+x \"" + Path.Combine(bin, "xdg-open") + "\"")!.WaitForExit();
+        await using var server = new TransferServer(Path.Combine(root, "data"), received);
+        await server.Start(0, false, 0);
+        string path = Environment.GetEnvironmentVariable("PATH")!;
+        Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
+        try
+        {
+            Assert.False(Directory.Exists(received));
+            InWindow(server, Path.Combine(root, "data"), async form =>
+            {
+                Click(form, "Empfangsordner");
+                await Until(() => File.Exists(log) && File.ReadAllText(log).Length > 0);
+            });
+        }
+        finally { Environment.SetEnvironmentVariable("PATH", path); }
+        Assert.True(Directory.Exists(received));
+        Assert.Equal(received, File.ReadAllText(log));
+    }
+
+    [Fact]
     public async Task PastedLinkListsTheOtherDevicesSharesAndSyncsNotes()
     {
         string root = Helpers.NewFolder(), file = Path.Combine(root, "foto.jpg");
