@@ -2,10 +2,10 @@
  * Downloads a remote file or folder into a stage path inside the receive folder, then moves it to
  * a free target name there. Each transfer is recorded as a JSON journal entry, named by a hash of
  * the server, receive folder and item identity, so repeating a call reuses the same stage and
- * target and resumes partial data. Download runs one call at a time per journal file, loads or
- * creates the entry, fetches the data with ranged If-Match requests, and then commits. Commit
- * advances Phase from "receiving" through "committing" to "complete", saving the journal at each
- * step.
+ * target (a new free one if something else took it) and resumes partial data. Download runs one
+ * call at a time per journal file, loads or creates the entry, fetches the data with ranged
+ * If-Match requests, and then commits. Commit advances Phase from "receiving" through
+ * "committing" to "complete", saving the journal at each step.
  */
 using System.Collections.Concurrent;
 using System.IO;
@@ -56,7 +56,10 @@ public sealed class DownloadJournal(string directory, string receive)
             // A stored entry is reused only if it describes the same source. Any mismatch refuses
             // the transfer instead of mixing data.
             if (loaded.Key != key || loaded.Revision != revision || loaded.Name != name || loaded.Folder != folder) throw new IOException("Übertragungsstand passt nicht zur Quelle.");
-            Validate(loaded); return loaded;
+            Validate(loaded);
+            // A target that something else took while the stage still waited is given up, and a
+            // new free name is reserved below for the same stage.
+            if (!(File.Exists(loaded.Target) || Directory.Exists(loaded.Target)) || loaded.Phase != "receiving" && !Exists(loaded.Stage, folder)) return loaded;
         }
         int n = 0;
         string target;

@@ -84,14 +84,15 @@ public sealed class NotesStore
 
     /// <summary>
     /// Used on load, on save, and for every incoming and merged note; ancestors must look like
-    /// digits@32-hex, with at most 60 characters and 50,000 entries.
+    /// digits@32-hex, with 1 to 16 digits so the clock fits a long, at most 60 characters and
+    /// 50,000 entries.
     /// </summary>
     private static void Validate(Note? n)
     {
         if (n == null || !HexId(n.Id) || !HexId(n.Device) || !HexId(n.DeleteDevice) || n.Clock < 1 || n.DeleteClock < 1 ||
             n.Clock > 9000000000000000L || n.DeleteClock > 9000000000000000L || n.Title == null || n.Title.Length > 200 ||
             n.Text == null || Encoding.UTF8.GetByteCount(n.Text) > MaxTextBytes || n.Ancestors == null || n.Ancestors.Count > 50_000 ||
-            n.Ancestors.Any(a => a == null || a.Length > 60 || !Regex.IsMatch(a, "^[0-9]+@[a-f0-9]{32}$")))
+            n.Ancestors.Any(a => a == null || a.Length > 60 || !Regex.IsMatch(a, "^[0-9]{1,16}@[a-f0-9]{32}$")))
             throw new InvalidDataException("Ungültige oder zu große Notiz (maximal 8 MiB Text je Notiz).");
     }
     private static Dictionary<string, Note> Decode(string json)

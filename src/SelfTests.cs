@@ -22,15 +22,20 @@ static class SelfTests
 {
     /// <summary>
     /// Blocks the calling thread until the whole async run finishes, rethrowing the first failed
-    /// check.
+    /// check. The temp root is deleted afterwards, whether the checks passed or not.
     /// </summary>
-    public static void Run() => RunAsync().GetAwaiter().GetResult();
+    public static void Run()
+    {
+        try { RunAsync().GetAwaiter().GetResult(); }
+        finally { if (Directory.Exists(root)) Directory.Delete(root, true); }
+    }
+
+    // A fresh GUID-named root keeps runs apart; every file, identity and receive folder below
+    // lives under it.
+    static readonly string root = Path.Combine(Path.GetTempPath(), "DirektDrop-tests-" + Guid.NewGuid().ToString("N"));
 
     static async Task RunAsync()
     {
-        // A fresh GUID-named root keeps runs apart; every file, identity and receive folder below
-        // lives under it.
-        string root = Path.Combine(Path.GetTempPath(), "DirektDrop-tests-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(root);
         var results = new List<string>();
         // Resume checks run first and add their passes to the same results list.

@@ -23,19 +23,26 @@ public class ProgramTests
     [Fact]
     public async Task ServeTestCutsTheFirstDownloadOnceAndTheNextResumesByteExact()
     {
-        string root = Helpers.NewFolder(), source = Path.Combine(root, "film.bin"), log = Path.Combine(root, "ranges");
+        string root = Helpers.NewFolder(), source = Path.Combine(root, "film.bin"), log = Path.Combine(root, "ranges"), twin = Path.Combine(root, "b", "film.bin");
         byte[] bytes = RandomNumberGenerator.GetBytes(2_000_000);
         File.WriteAllBytes(source, bytes);
-        File.WriteAllText(Path.Combine(root, "list.json"), JsonSerializer.Serialize(new[] { source }));
+        Directory.CreateDirectory(Path.Combine(root, "b"));
+        File.WriteAllText(twin, "anderer Film");
+        File.WriteAllText(Path.Combine(root, "list.json"), JsonSerializer.Serialize(new[] { source, twin }));
         var server = Helpers.Serve(root, "--files", Path.Combine(root, "list.json"), "--throttle-ms", "2", "--break-once", "700000", "--range-log", log);
         using (var client = new DeckClient(Path.Combine(root, "client"), Path.Combine(root, "received"), null))
         {
             client.ImportLink(File.ReadAllText(Path.Combine(root, "signal")));
-            var item = Assert.Single(await client.Catalog());
+            var items = await client.Catalog();
+            var item = items.Single(i => i.Size == bytes.Length);
             await Assert.ThrowsAnyAsync<IOException>(() => client.Download(item));
+            // The other film of the same name takes the name the cut download had reserved.
+            var other = items.Single(i => i != item);
+            Assert.Equal(Path.Combine(root, "received", "film.bin"), await client.Download(other));
             string saved = await client.Download(item);
+            Assert.Equal(Path.Combine(root, "received", "film (1).bin"), saved);
             Assert.Equal(bytes, File.ReadAllBytes(saved));
-            Assert.Equal([item.Id + " 0", item.Id + " 700000"], File.ReadAllLines(log));
+            Assert.Equal([item.Id + " 0", other.Id + " 0", item.Id + " 700000"], File.ReadAllLines(log));
             Assert.Contains($"GET /v1/files/{item.Id} bytes=700000- 206", File.ReadAllLines(log + ".http"));
         }
         File.WriteAllText(Path.Combine(root, "signal.stop"), "");
@@ -67,5 +74,12 @@ public class ProgramTests
         Assert.Equal(File.ReadAllText(Path.Combine(client, "upload-sha.txt")), Convert.ToHexStringLower(SHA256.HashData(File.ReadAllBytes(Path.Combine(uploaded, "Zurück.bin")))));
         Assert.Contains(new NotesStore(Path.Combine(client, "profile")).All(), n => n.Title == "PC-Testnotiz" && n.Text == "Vom Server gesät");
         Assert.Contains(new NotesStore(Path.Combine(root, "server")).All(), n => n.Title == "Windows zu Linux");
+        // A synced note whose ancestor clock does not fit a long is refused, not stored.
+        var store = new NotesStore(Path.Combine(client, "profile"));
+        var far = store.All()[0];
+        far.Id = Guid.NewGuid().ToString("N");
+        far.Ancestors.Add("99999999999999999999@" + far.Device);
+        Assert.Throws<InvalidDataException>(() => store.Sync(new NotesRequest(1, [], [far])));
+        Assert.DoesNotContain(store.All(), n => n.Id == far.Id);
     }
 }
