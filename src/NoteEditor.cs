@@ -14,7 +14,7 @@ internal sealed class NoteEditor:Form{
  readonly TextBox title=new();readonly RichTextBox body=new();readonly Label status=new();readonly System.Windows.Forms.Timer timer=new(){Interval=1200};
  public NoteEditor(NotesStore store,Note note){this.store=store;basis=note;Text="Notiz · DirektDrop";Width=850;Height=740;MinimumSize=new(500,450);StartPosition=FormStartPosition.CenterScreen;BackColor=Color.FromArgb(17,27,37);ForeColor=Color.WhiteSmoke;Font=new("Segoe UI",11);var root=new TableLayoutPanel{Dock=DockStyle.Fill,Padding=new(18),RowCount=3,ColumnCount=1};root.RowStyles.Add(new(SizeType.Absolute,45));root.RowStyles.Add(new(SizeType.Percent,100));root.RowStyles.Add(new(SizeType.Absolute,32));Controls.Add(root);
  title.Text=note?.Title??"";title.PlaceholderText="Titel";title.MaxLength=200;title.Dock=DockStyle.Fill;title.Font=new("Segoe UI",14);
- body.Text=note?.Text??"";body.Dock=DockStyle.Fill;body.MaxLength=8*1024*1024;body.DetectUrls=false;body.AcceptsTab=true;body.WordWrap=true;body.BorderStyle=BorderStyle.None;body.BackColor=Color.FromArgb(29,43,56);body.ForeColor=Color.WhiteSmoke;body.Font=new("Consolas",11);
+ body.Text=note?.Text??"";body.Dock=DockStyle.Fill;body.MaxLength=NotesStore.MaxTextBytes;body.DetectUrls=false;body.AcceptsTab=true;body.WordWrap=true;body.BorderStyle=BorderStyle.None;body.BackColor=Color.FromArgb(29,43,56);body.ForeColor=Color.WhiteSmoke;body.Font=new("Consolas",11);
  root.Controls.Add(title,0,0);root.Controls.Add(body,0,1);root.Controls.Add(status,0,2);status.Dock=DockStyle.Fill;status.Text="Wird automatisch lokal gespeichert und bei Verbindung abgeglichen.";
  // The handlers are attached only after the initial text is set, so loading the note does not mark
  // it dirty.
